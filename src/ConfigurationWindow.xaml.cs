@@ -206,16 +206,8 @@ namespace DorneDor
                     }
                 }
 
-                if (currentQuestionIndex < questions.Length - 1)
-                {
-                    currentQuestionIndex++;
-                    ShowNextQuestion();
-                }
-                else
-                {
-                    currentQuestionIndex++;
-                    ShowNextQuestion();
-                }
+                currentQuestionIndex++;
+                ShowNextQuestion();
             }
             catch (Exception ex)
             {
