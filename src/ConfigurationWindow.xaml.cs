@@ -317,11 +317,11 @@ namespace DorneDor
                     return;
                 }
 
-                string dalteVelDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Daltevel");
-                Directory.CreateDirectory(dalteVelDir);
+                string daltevelDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Daltevel");
+                Directory.CreateDirectory(daltevelDir);
                 // Overwrites any existing config.ini with plain key=value lines; the server value
                 // is written exactly as typed.
-                using (StreamWriter sw = new StreamWriter(Path.Combine(dalteVelDir, "config.ini")))
+                using (StreamWriter sw = new StreamWriter(Path.Combine(daltevelDir, "config.ini")))
                 {
                     sw.WriteLine("server=" + answers[1]);
                     sw.WriteLine("username=" + answers[0]);
